@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using Mivarel.Agent.Core;
 
 namespace Mivarel.Agent.Tests;
@@ -35,10 +37,10 @@ public class AgentServerTests
 
     private const string Job = """{"copies":2,"widthMm":50,"heightMm":30,"pages":["iVBORw0KGgo="]}""";
 
-    private static async Task<(AgentServer, HttpClient, Printer)> StartAsync(Prompt prompt, bool licensed = true)
+    private static async Task<(AgentServer, HttpClient, Printer)> StartAsync(Prompt prompt, bool licensed = true, IPrinterBackend? backend = null)
     {
         var printer = new Printer();
-        var server = new AgentServer(new Settings(), printer, prompt, new License(licensed), "1.0.0");
+        var server = new AgentServer(new Settings(), backend ?? printer, prompt, new License(licensed), "1.0.0");
         await server.StartAsync();
         return (server, new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{server.Port}/") }, printer);
     }
@@ -126,6 +128,31 @@ public class AgentServerTests
     }
 
     [Fact]
+    public async Task PrintsEveryPageAndCopyAtTheJobsSizeOnTheCupsPdfPrinter()
+    {
+        var (server, http, _) = await StartAsync(new Prompt(null), backend: new GdiPrinterBackend());
+        try
+        {
+            var job = $$"""{"copies":2,"widthMm":50,"heightMm":30,"pages":["{{Convert.ToBase64String(Png())}}"]}""";
+            Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(http, Allowlist.Portal, "print", job.Replace("{", """{"printer":"Nope","""))).StatusCode);
+
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+            Directory.CreateDirectory(dir);
+            var before = Directory.GetFiles(dir);
+            Assert.Equal(HttpStatusCode.OK, (await SendAsync(http, Allowlist.Portal, "print", job.Replace("{", """{"printer":"PDF","""))).StatusCode);
+            // CUPS-PDF writes the job into ~/PDF a moment later.
+            var text = "";
+            for (var i = 0; i < 60 && !text.Contains("%%EOF"); i++, await Task.Delay(500))
+                text = Directory.GetFiles(dir, "*.pdf").Except(before).Select(f => Encoding.ASCII.GetString(File.ReadAllBytes(f))).FirstOrDefault() ?? "";
+            Assert.Equal(2, Regex.Matches(text, @"/Type\s*/Page\b").Count);
+            var box = Regex.Match(text, @"/MediaBox\s*\[0 0 ([\d.]+) ([\d.]+)\]").Groups;
+            Assert.InRange(double.Parse(box[1].Value, CultureInfo.InvariantCulture), 141, 143); // 50 mm in points
+            Assert.InRange(double.Parse(box[2].Value, CultureInfo.InvariantCulture), 84, 86);   // 30 mm
+        }
+        finally { await server.StopAsync(); }
+    }
+
+    [Fact]
     public void AllowlistRules()
     {
         var settings = new Settings();
@@ -146,5 +173,14 @@ public class AgentServerTests
         Assert.True(allow.Check("http://localhost:3000"));
         settings.Update(s => s.AllowLocalhost = false);
         Assert.Null(allow.Check("http://localhost:3000"));
+    }
+
+    private static byte[] Png()
+    {
+        using var bmp = new Bitmap(591, 354);
+        using (var g = Graphics.FromImage(bmp)) g.FillRectangle(Brushes.Black, 20, 20, 551, 314);
+        using var ms = new MemoryStream();
+        bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+        return ms.ToArray();
     }
 }

@@ -88,6 +88,8 @@ internal sealed class SettingsForm : U.Form {
 
         var close = new U.Button { Text = Loc.T("close"), AutoSize = true,
             DialogResult = U.DialogResult.OK, Anchor = U.AnchorStyles.Right };
+        // DialogResult closes only a modal form; this one is shown modeless.
+        close.Click += (_, _) => Close();
         layout.Controls.Add(close, 2, 7);
         CancelButton = close;
 

@@ -117,10 +117,10 @@ internal sealed partial class UpdateService : IDisposable
                     Set(UpdateState.Failed);
                     return;
                 }
-                await using var src = await res.Content.ReadAsStreamAsync(ct);
+                using var src = await res.Content.ReadAsStreamAsync(ct);
                 // CreateNew throws if the name already exists rather than reusing the file. That
                 // reaches the outer catch and marks the update Failed.
-                await using var dst = new FileStream(path, FileMode.CreateNew,
+                using var dst = new FileStream(path, FileMode.CreateNew,
                     FileAccess.ReadWrite, FileShare.None, 81920, FileOptions.Asynchronous);
                 ok = await UpdateDownload.WriteAndVerifyAsync(src, dst, m, ct);
             }
