@@ -33,10 +33,10 @@ internal sealed class LicenseManager : ILicenseStatus {
 
     /// <summary>Link a key; only an accepted key is saved, with its certificate.</summary>
     public async Task<LicenseProblem> LinkAsync(string key, CancellationToken ct) {
-        var (problem, cert) = await AskPortalAsync(key, ct);
+        var (problem, cert, license) = await AskPortalAsync(key, ct);
         if (problem == LicenseProblem.None) {
             _settings.Update(s => { s.AgentKey = key; s.LicenseCert = cert; });
-            Set(Verify(cert));
+            Set(license);
         }
         return problem;
     }
@@ -47,16 +47,12 @@ internal sealed class LicenseManager : ILicenseStatus {
             Set(null);
             return LicenseProblem.NoKey;
         }
-        var (problem, cert) = await AskPortalAsync(key, ct);
-        switch (problem) {
-            case LicenseProblem.None:
-                _settings.Update(s => s.LicenseCert = cert);
-                break;
-            case LicenseProblem.NoSubscription or LicenseProblem.InvalidKey:
-                _settings.Update(s => s.LicenseCert = null);
-                break;
+        var (problem, cert, license) = await AskPortalAsync(key, ct);
+        // Network or BadResponse leave the saved licence as it is; Current still ends it at expiry.
+        if (problem is LicenseProblem.None or LicenseProblem.NoSubscription or LicenseProblem.InvalidKey) {
+            _settings.Update(s => s.LicenseCert = cert);
+            Set(license);
         }
-        Set(Verify(_settings.Read(s => s.LicenseCert)));
         return problem;
     }
 
@@ -68,29 +64,29 @@ internal sealed class LicenseManager : ILicenseStatus {
         if (was != Current) Changed?.Invoke();
     }
 
-    /// <summary>The Portal's answer for a key, with the certificate when it is accepted and verifies.</summary>
-    private async Task<(LicenseProblem, string?)> AskPortalAsync(string key, CancellationToken ct) {
+    /// <summary>The Portal's answer for a key, with the certificate and its licence when it is accepted and verifies.</summary>
+    private async Task<(LicenseProblem, string?, AgentLicense?)> AskPortalAsync(string key, CancellationToken ct) {
         HttpResponseMessage res;
         try {
             res = await _http.PostAsJsonAsync($"{Program.ApiBase}/api/agent/license",
                 new { key, machine = _machineId, version = _version }, JsonOpts.Options, ct);
         } catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException && !ct.IsCancellationRequested) {
             Log.Write("Licence check: " + e.Message);
-            return (LicenseProblem.Network, null);
+            return (LicenseProblem.Network, null, null);
         }
         using (res) {
             if (!res.IsSuccessStatusCode) {
                 Log.Write($"Licence check: HTTP {(int)res.StatusCode}");
-                return (LicenseProblem.Network, null);
+                return (LicenseProblem.Network, null, null);
             }
             LicenseResponse? r;
             try { r = await res.Content.ReadFromJsonAsync<LicenseResponse>(JsonOpts.Options, ct); }
-            catch (JsonException) { return (LicenseProblem.BadResponse, null); }
+            catch (JsonException) { return (LicenseProblem.BadResponse, null, null); }
             return r switch {
-                { Ok: true } when Verify(r.Cert) is not null => (LicenseProblem.None, r.Cert),
-                { Ok: false, Error: "invalid_key" } => (LicenseProblem.InvalidKey, null),
-                { Ok: false, Error: "no_subscription" } => (LicenseProblem.NoSubscription, null),
-                _ => (LicenseProblem.BadResponse, null),
+                { Ok: true } when Verify(r.Cert) is { } license => (LicenseProblem.None, r.Cert, license),
+                { Ok: false, Error: "invalid_key" } => (LicenseProblem.InvalidKey, null, null),
+                { Ok: false, Error: "no_subscription" } => (LicenseProblem.NoSubscription, null, null),
+                _ => (LicenseProblem.BadResponse, null, null),
             };
         }
     }
