@@ -60,7 +60,7 @@ internal sealed partial class UpdateService : IDisposable
                     if (UpdatePolicy.ShouldAutoInstall(auto, Program.Version, m, tried, triedAt, DateTime.UtcNow))
                         await InstallAsync(ct);
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (!(ex is OperationCanceledException && ct.IsCancellationRequested))
                 {
                     Log.Write("Update check failed: " + ex.Message);
                 }
@@ -161,7 +161,7 @@ internal sealed partial class UpdateService : IDisposable
             // Process.Start throws, the agent keeps running and is marked Failed.
             _exitForInstall();
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (!(ex is OperationCanceledException && ct.IsCancellationRequested))
         {
             Log.Write("Update install failed: " + ex.Message);
             Set(UpdateState.Failed);
