@@ -29,6 +29,7 @@ internal sealed class TrayApp : ApplicationContext
     private bool _exiting;
     private AccountForm? _account;
     private SettingsForm? _settingsForm;
+    private Font? _boldFont;
 
     public TrayApp(bool autostart)
     {
@@ -138,6 +139,8 @@ internal sealed class TrayApp : ApplicationContext
     /// </summary>
     private void BuildMenu()
     {
+        // The last build's items are disposed, with their drop-downs, so reopening leaks nothing.
+        foreach (var old in _menu.Items.Cast<ToolStripItem>().ToArray()) old.Dispose();
         _menu.Items.Clear();
         _menu.Items.Add(new ToolStripMenuItem($"{Loc.T("app")} {Program.Version}") { Enabled = false });
         // A positive port means the server is listening; with no port and no error the start is
@@ -149,7 +152,8 @@ internal sealed class TrayApp : ApplicationContext
         var status = new ToolStripMenuItem(lic is null
             ? Loc.T("unlicensed")
             : Loc.T("licensed", lic.ExpiresUtc.ToLocalTime().ToString("yyyy-MM-dd")));
-        if (lic is null) status.Font = new Font(status.Font, FontStyle.Bold);
+        // One bold font serves every build of the menu.
+        if (lic is null) status.Font = _boldFont ??= new Font(status.Font, FontStyle.Bold);
         status.Click += (_, _) => ShowAccount();
         _menu.Items.Add(status);
 
@@ -265,7 +269,7 @@ internal sealed class TrayApp : ApplicationContext
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) { _tray.Dispose(); _menu.Dispose(); _ui.Dispose(); _http.Dispose(); _cts.Dispose(); }
+        if (disposing) { _tray.Dispose(); _menu.Dispose(); _boldFont?.Dispose(); _ui.Dispose(); _http.Dispose(); _cts.Dispose(); }
         base.Dispose(disposing);
     }
 
