@@ -61,7 +61,7 @@ internal sealed class SettingsForm : U.Form {
         add.Click += (_, _) => AddOrigin();
         _input.KeyDown += (_, e) => {
             // SuppressKeyPress stops the Enter key from also reaching the form or beeping.
-            if (e.KeyCode == System.Windows.Forms.Keys.Enter) { e.SuppressKeyPress = true; AddOrigin(); }
+            if (e.KeyCode == U.Keys.Enter) { e.SuppressKeyPress = true; AddOrigin(); }
         };
         layout.Controls.Add(add, 2, 3);
 
