@@ -113,7 +113,7 @@ internal sealed class TrayApp : ApplicationContext
             {
                 await _license.RefreshAsync(ct);
                 // Announce the unlicensed state once, after the first check —
-                // never in -autostart mode, never when licensed.
+                // never in --autostart mode, never when licensed.
                 if (first && !_license.IsLicensed && !autostart)
                     _ui.BeginInvoke(() => _tray.ShowBalloonTip(8000, Loc.T("unlicensed"), Loc.T("needLicenseBalloon"), ToolTipIcon.Info));
                 // Cleared after the first pass whether or not the balloon was shown, so the
